@@ -1,0 +1,18 @@
+using System;
+
+namespace EVRAVIA.Umbraco.WorkflowTypes.Settings
+{
+    // AppSettings for Azure Service Bus access
+    internal class AzureServiceBusOptions
+    {
+        public const string SectionName = "EVRAVIA.Umbraco.WorkflowTypes:AzureServiceBus";
+
+        /// <summary>
+        /// Matched case-insensitively against "dev", "uat" and "prd"; any other value makes the
+        /// writer report its options as invalid.
+        /// </summary>
+        public string? Environment { get; set; }
+
+        public string? Token { get; set; }
+    }
+}
