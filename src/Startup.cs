@@ -76,7 +76,7 @@ namespace EVRAVIA.Umbraco.WorkflowTypes
                 // The JSON file is optional, so startup continues without it; environment
                 // variables are added last and override matching keys from the file.
                 Config = new ConfigurationBuilder()
-                             .AddJsonFile("App_Plugins\\EVRAVIA.Umbraco.WorkflowTypes\\evravia.workflowTypes.settings.json", optional: true, reloadOnChange: true)
+                             .AddJsonFile("App_Plugins/EVRAVIA.Umbraco.WorkflowTypes/evravia.workflowTypes.settings.json", optional: true, reloadOnChange: true)
                              .AddEnvironmentVariables().Build();
             }
         }

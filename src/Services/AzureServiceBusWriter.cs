@@ -46,8 +46,8 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Services
         }
 
         /// <summary>
-        /// Blocks on a synchronous send and returns false on any non-success status; transport
-        /// exceptions propagate to the caller.
+        /// Blocks on the client's asynchronous send, so that the retry policy applies, and returns
+        /// false on any non-success status; transport exceptions propagate to the caller.
         /// </summary>
         public bool SendRequest(Guid resultId, dynamic formFields)
         {
@@ -56,12 +56,12 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Services
             AppendBrokerPropertiesHeader(msg.Headers, resultId);
             AppendContent(msg, formFields);
 
-            var res = Http.Send(msg);
+            var res = Http.SendAsync(msg).GetAwaiter().GetResult();
 
             return res.IsSuccessStatusCode;
         }
 
-        private string GetQueueUri() => string.Format(UriTemplate, Options?.Environment ?? "dev");
+        private string GetQueueUri() => string.Format(Options?.UriTemplate ?? UriTemplate, Options?.Environment ?? "dev");
 
         private void AppendAuthHeader(HttpRequestHeaders headers)
         {

@@ -14,5 +14,10 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Settings
         public string? Environment { get; set; }
 
         public string? Token { get; set; }
+
+        /// <summary>
+        /// The queue's address, with {0} for the environment; unset, the writer's own is used.
+        /// </summary>
+        public string? UriTemplate { get; set; }
     }
 }
