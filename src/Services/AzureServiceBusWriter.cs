@@ -51,12 +51,12 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Services
         /// </summary>
         public bool SendRequest(Guid resultId, dynamic formFields)
         {
-            var msg = new HttpRequestMessage(HttpMethod.Post, GetQueueUri() + "/messages");
+            using var msg = new HttpRequestMessage(HttpMethod.Post, GetQueueUri() + "/messages");
             AppendAuthHeader(msg.Headers);
             AppendBrokerPropertiesHeader(msg.Headers, resultId);
             AppendContent(msg, formFields);
 
-            var res = Http.SendAsync(msg).GetAwaiter().GetResult();
+            using var res = Http.SendAsync(msg).GetAwaiter().GetResult();
 
             return res.IsSuccessStatusCode;
         }

@@ -133,7 +133,7 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Services
             // does the form field have the values set
             var values = rec.RecordFields[fieldId].Field?.PreValues;
             // True only when the field has a non-empty list of prevalues.
-            if (!values?.Any() == true)
+            if (values?.Any() != true)
             {
                 return false;
             }
