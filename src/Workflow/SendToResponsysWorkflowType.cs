@@ -27,10 +27,10 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Workflow
             View = "TextString")]
         public string FormTypeCode { get; set; }
 
-        [Setting("Brand", DisplayOrder = 2, View = "DropDownList", PreValues = "TZ,KP,ZB,PL")]
+        [Setting("Brand", DisplayOrder = 2, View = "DropDownList", PreValues = Constants.PreValues.Brands)]
         public string Brand { get; set; }
 
-        [Setting("Country", DisplayOrder = 3, View = "DropDownList", PreValues = "AU,ID,IN,PH,NZ,SG,VN")]
+        [Setting("Country", DisplayOrder = 3, View = "DropDownList", PreValues = Constants.PreValues.Countries)]
         public string Country { get; set; }
 
         [Setting("Field map", DisplayOrder = 4,
@@ -56,7 +56,7 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Workflow
             FieldReader.SetupMap(FieldMap);
 
             // Check consent field
-            var consent = FieldReader.GetFieldAsBool("consent", context.Record, false);
+            var consent = FieldReader.GetFieldAsBool(Constants.FieldAliases.Consent, context.Record, false);
 
             // If consent not given, stop workflow here and don't send to Responsys.
             // Must return Completed status, not Declined, or form will not save to db.
@@ -150,17 +150,17 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Workflow
         private void ValidateRequiredFieldsInMap(IList<Exception> exceptions)
         {
             // Consent is required
-            if (!FieldReader.IsFieldSet("consent"))
+            if (!FieldReader.IsFieldSet(Constants.FieldAliases.Consent))
             {
                 exceptions.Add(new Exception("'Field map' is missing required field alias 'consent'"));
             }
 
-            if (!FieldReader.IsFieldSet("firstName"))
+            if (!FieldReader.IsFieldSet(Constants.FieldAliases.FirstName))
             {
                 exceptions.Add(new Exception("'Field map' is missing required field alias 'firstName'"));
             }
 
-            if (!FieldReader.IsFieldSet("email"))
+            if (!FieldReader.IsFieldSet(Constants.FieldAliases.Email))
             {
                 exceptions.Add(new Exception("'Field map' is missing required field alias 'email'"));
             }
@@ -176,56 +176,56 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Workflow
 
             // Properties not overridable in fieldmap
             result.formType = FormTypeCode;
-            result.brand = FieldReader.GetFieldAsString("brand", rec, null) ?? Brand;
-            result.country = FieldReader.GetFieldAsString("country", rec, null) ?? Country;
-            result.consent = FieldReader.GetFieldAsBool("consent", rec, false);
+            result.brand = FieldReader.GetFieldAsString(Constants.FieldAliases.Brand, rec, null) ?? Brand;
+            result.country = FieldReader.GetFieldAsString(Constants.FieldAliases.Country, rec, null) ?? Country;
+            result.consent = FieldReader.GetFieldAsBool(Constants.FieldAliases.Consent, rec, false);
 
             // Properties overridable in fieldmap
-            result.email = FieldReader.GetFieldAsString("email", rec, null);
-            result.phone = FieldReader.GetFieldAsString("phone", rec, null);
-            result.title = FieldReader.GetFieldAsString("title", rec, null);
-            result.firstName = FieldReader.GetFieldAsString("firstName", rec, null);
-            result.lastName = FieldReader.GetFieldAsString("lastName", rec, null);
-            result.locationId = FieldReader.GetFieldAsString("locationId", rec, null);
-            result.dateOfBirth = FieldReader.GetFieldAsString("dateOfBirth", rec, null);
-            result.sourceIdentifier = FieldReader.GetFieldAsString("sourceIdentifier", rec, null);
-            result.eventDate = FieldReader.GetFieldAsString("eventDate", rec, null);
-            result.eventStartTime = FieldReader.GetFieldAsString("eventStartTime", rec, null);
-            result.eventEndTime = FieldReader.GetFieldAsString("eventEndTime", rec, null);
-            result.eventReferenceID = FieldReader.GetFieldAsString("eventReferenceID", rec, null);
-            result.eventName = FieldReader.GetFieldAsString("eventName", rec, null);
-            result.eventTypeName = FieldReader.GetFieldAsString("eventTypeName", rec, null);
-            result.eventPartnerName = FieldReader.GetFieldAsString("eventPartnerName", rec, null);
-            result.eventActivityName = FieldReader.GetFieldAsString("eventActivityName", rec, null);
-            result.eventCategory = FieldReader.GetFieldAsString("eventCategory", rec, null);
-            result.eventOfferName = FieldReader.GetFieldAsString("eventOfferName", rec, null);
+            result.email = FieldReader.GetFieldAsString(Constants.FieldAliases.Email, rec, null);
+            result.phone = FieldReader.GetFieldAsString(Constants.FieldAliases.Phone, rec, null);
+            result.title = FieldReader.GetFieldAsString(Constants.FieldAliases.Title, rec, null);
+            result.firstName = FieldReader.GetFieldAsString(Constants.FieldAliases.FirstName, rec, null);
+            result.lastName = FieldReader.GetFieldAsString(Constants.FieldAliases.LastName, rec, null);
+            result.locationId = FieldReader.GetFieldAsString(Constants.FieldAliases.LocationId, rec, null);
+            result.dateOfBirth = FieldReader.GetFieldAsString(Constants.FieldAliases.DateOfBirth, rec, null);
+            result.sourceIdentifier = FieldReader.GetFieldAsString(Constants.FieldAliases.SourceIdentifier, rec, null);
+            result.eventDate = FieldReader.GetFieldAsString(Constants.FieldAliases.EventDate, rec, null);
+            result.eventStartTime = FieldReader.GetFieldAsString(Constants.FieldAliases.EventStartTime, rec, null);
+            result.eventEndTime = FieldReader.GetFieldAsString(Constants.FieldAliases.EventEndTime, rec, null);
+            result.eventReferenceID = FieldReader.GetFieldAsString(Constants.FieldAliases.EventReferenceID, rec, null);
+            result.eventName = FieldReader.GetFieldAsString(Constants.FieldAliases.EventName, rec, null);
+            result.eventTypeName = FieldReader.GetFieldAsString(Constants.FieldAliases.EventTypeName, rec, null);
+            result.eventPartnerName = FieldReader.GetFieldAsString(Constants.FieldAliases.EventPartnerName, rec, null);
+            result.eventActivityName = FieldReader.GetFieldAsString(Constants.FieldAliases.EventActivityName, rec, null);
+            result.eventCategory = FieldReader.GetFieldAsString(Constants.FieldAliases.EventCategory, rec, null);
+            result.eventOfferName = FieldReader.GetFieldAsString(Constants.FieldAliases.EventOfferName, rec, null);
 
             // Aliases already copied onto the result are excluded so they are not sent twice; this
             // list must be kept in step with the properties above.
             var extraFields = FieldReader.GetExtraFields(rec,
                 new[] 
                 { 
-                    "brand",
-                    "country",
-                    "consent",
-                    "email",
-                    "phone",
-                    "title",
-                    "firstName",
-                    "lastName",
-                    "locationId",
-                    "dateOfBirth",
-                    "sourceIdentifier",
-                    "eventDate",
-                    "eventStartTime",
-                    "eventEndTime",
-                    "eventReferenceID",
-                    "eventName",
-                    "eventTypeName",
-                    "eventPartnerName",
-                    "eventActivityName",
-                    "eventCategory",
-                    "eventOfferName",
+                    Constants.FieldAliases.Brand,
+                    Constants.FieldAliases.Country,
+                    Constants.FieldAliases.Consent,
+                    Constants.FieldAliases.Email,
+                    Constants.FieldAliases.Phone,
+                    Constants.FieldAliases.Title,
+                    Constants.FieldAliases.FirstName,
+                    Constants.FieldAliases.LastName,
+                    Constants.FieldAliases.LocationId,
+                    Constants.FieldAliases.DateOfBirth,
+                    Constants.FieldAliases.SourceIdentifier,
+                    Constants.FieldAliases.EventDate,
+                    Constants.FieldAliases.EventStartTime,
+                    Constants.FieldAliases.EventEndTime,
+                    Constants.FieldAliases.EventReferenceID,
+                    Constants.FieldAliases.EventName,
+                    Constants.FieldAliases.EventTypeName,
+                    Constants.FieldAliases.EventPartnerName,
+                    Constants.FieldAliases.EventActivityName,
+                    Constants.FieldAliases.EventCategory,
+                    Constants.FieldAliases.EventOfferName,
                 });
 
             // extraFields is only added when something is left over, so the payload has no
