@@ -63,7 +63,7 @@ namespace EVRAVIA.Umbraco.WorkflowTypes
             DefaultFieldMaps fieldMaps = new DefaultFieldMaps();
             // A missing section leaves fieldMaps with its constructor defaults rather than
             // failing.
-            ConfigurationBinder.Bind(Config.GetSection("EVRAVIA.Umbraco.WorkflowTypes:DefaultFieldMaps"), fieldMaps);
+            Config.GetSection(DefaultFieldMaps.SectionName).Bind(fieldMaps);
 
             return FieldMapReader.CreateTemplateMap(fieldMaps.SendToResponsys);
         }
