@@ -49,8 +49,7 @@ namespace EVRAVIA.Umbraco.WorkflowTypes.Ioc
         {
             // Ten retries with jittered delays around a one-second median, the first retry
             // immediate.
-            var delay = Backoff.DecorrelatedJitterBackoffV2(medianFirstRetryDelay: TimeSpan.FromSeconds(1), retryCount: 10, fastFirst: true);
-            return delay;
+            return Backoff.DecorrelatedJitterBackoffV2(medianFirstRetryDelay: TimeSpan.FromSeconds(1), retryCount: 10, fastFirst: true);
         }
     }
 }
